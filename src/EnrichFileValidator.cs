@@ -68,11 +68,12 @@ namespace EnrichFileValidator
         public override int GetHashCode()
         {
             // The hash is built by joining each value's hash code as decimal text and hashing that
-            // text, so it depends on the order the Hashtable enumerates its values.
+            // text, so it depends on the order the Hashtable enumerates its values. Each value's
+            // string form is hashed ignoring case, as Equals compares it.
             var hashString = new System.Text.StringBuilder(ColumnValues.Count);
             foreach (object val in this.ColumnValues.Values)
             {
-                hashString.Append(val.GetHashCode().ToString());
+                hashString.Append(StringComparer.OrdinalIgnoreCase.GetHashCode(val.ToString()).ToString());
             }
 
             return hashString.ToString().GetHashCode();

@@ -191,6 +191,18 @@ namespace EnrichFileValidator.Tests
         }
 
         [Fact]
+        public void DuplicateCompositeKeyIsReportedIgnoringCase()
+        {
+            string results = Validate(
+                Format(FileNode("Data.csv", Col("Region", key: true) + Col("No", key: true) + Col("Name"))),
+                "Data.csv", "Region,No,Name\nNE,a1,x\nSW,a1,y\nne,A1,z\nNE,b2,w\n");
+
+            Assert.Contains("Line number: 4, Error: Duplicate primary key (Column: ", results);
+            Assert.Equal(1, ErrorCount(results));
+            Assert.Contains("Data.csv validation finished wth errors", results);
+        }
+
+        [Fact]
         public void OtherDelimiterKeepsQualifiedDelimitersAndDoubledQualifiers()
         {
             string results = Validate(
