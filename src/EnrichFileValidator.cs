@@ -528,16 +528,18 @@ namespace EnrichFileValidator
             IList<string> rowColumns;
             char nextChar;
 
+            // Read gives -1 at the end of the input, which the cast makes '\uffff'; the loops run
+            // until nextChar holds it, so the last character is handled like any other.
             // The comma branch and the general branch parse in the same way. The comma branch only
             // writes the delimiter as a literal in a switch.
             if (delimiter == ',')
             {
                 nextChar = (char)csv.Read();
-                while (csv.Peek() != -1)
+                while (nextChar != '\uffff')
                 {
                     rowColumns = new List<string>();
                     var val = new System.Text.StringBuilder();
-                    while (csv.Peek() != -1)
+                    while (nextChar != '\uffff')
                     {
                         switch (nextChar)
                         {
@@ -554,7 +556,7 @@ namespace EnrichFileValidator
                                 char qualifier = nextChar;
                                 nextChar = (char)csv.Read();  // starting quote shouldn't be counted
                                 bool quoting = true;
-                                while (quoting && csv.Peek() != -1)
+                                while (quoting && nextChar != '\uffff')
                                 {
                                     if (nextChar == qualifier)
                                     {
@@ -607,7 +609,7 @@ namespace EnrichFileValidator
                                 continue;
 
                             default:
-                                while (nextChar != ',' && nextChar != '\r' && nextChar != '\n' && csv.Peek() != -1)
+                                while (nextChar != ',' && nextChar != '\r' && nextChar != '\n' && nextChar != '\uffff')
                                 {
                                     val.Append(nextChar);
                                     nextChar = (char)csv.Read();
@@ -626,12 +628,6 @@ namespace EnrichFileValidator
                         }
                     }
 
-                    // Keeps a field that was still being read when the input ended.
-                    if (val.Length > 0)
-                    {   // last field
-                        rowColumns.Add(val.ToString());
-                    }
-
                     if (rowColumns.Count > 0)
                     {
                         yield return rowColumns;
@@ -641,11 +637,11 @@ namespace EnrichFileValidator
             else
             {
                 nextChar = (char)csv.Read();
-                while (csv.Peek() != -1)
+                while (nextChar != '\uffff')
                 {
                     rowColumns = new List<string>();
                     var val = new System.Text.StringBuilder();
-                    while (csv.Peek() != -1)
+                    while (nextChar != '\uffff')
                     {
                         // Same handling as the comma branch, using the configured delimiter.
                         if (nextChar == delimiter)
@@ -658,7 +654,7 @@ namespace EnrichFileValidator
                             char qualifier = nextChar;
                             nextChar = (char)csv.Read();  // starting quote shouldn't be counted
                             bool quoting = true;
-                            while (quoting && csv.Peek() != -1)
+                            while (quoting && nextChar != '\uffff')
                             {
                                 if (nextChar == qualifier)
                                 {
@@ -706,7 +702,7 @@ namespace EnrichFileValidator
                         else
                         {
                             // is character data, parse until delimiter is found
-                            while (nextChar != delimiter && nextChar != '\r' && nextChar != '\n' && csv.Peek() != -1)
+                            while (nextChar != delimiter && nextChar != '\r' && nextChar != '\n' && nextChar != '\uffff')
                             {
                                 val.Append(nextChar);
                                 nextChar = (char)csv.Read();
@@ -721,12 +717,6 @@ namespace EnrichFileValidator
                                 nextChar = (char)csv.Read();
                             }
                         }
-                    }
-
-                    // Keeps a field that was still being read when the input ended.
-                    if (val.Length > 0)
-                    {   // last field
-                        rowColumns.Add(val.ToString());
                     }
 
                     if (rowColumns.Count > 0)

@@ -213,5 +213,15 @@ namespace EnrichFileValidator.Tests
             Assert.Contains("Line number: 3, Error: Length of field content is greater than max length allowed. Column: Note, Max-Length: 2, Content-Length: 4, Content: it's", results);
             Assert.Equal(2, ErrorCount(results));
         }
+
+        [Fact]
+        public void LastValueWithoutFinalLineBreakIsChecked()
+        {
+            string results = Validate(Format(FileNode("Data.csv", Col("Id") + Col("Active", "bit", required: true))), "Data.csv", "Id,Active\n1,1\n2,7");
+            Assert.Contains("Line number: 3, Error: Field content is not in proper YesNo/Bit/Boolean format (1 or 0). Column: Active, Content: 7", results);
+
+            results = Validate(Format(FileNode("Data.txt", Col("No", "numeric") + Col("Note", dataLength: 4)), "FieldDelimiter=\"|\" FieldQualifier=\"'\""), "Data.txt", "'No'|'Note'\n'1'|abcde");
+            Assert.Contains("Line number: 2, Error: Length of field content is greater than max length allowed. Column: Note, Max-Length: 4, Content-Length: 5, Content: abcde", results);
+        }
     }
 }
