@@ -120,9 +120,10 @@ namespace EnrichFileValidator.Tests
         {
             string folder = NewFolder("Other.xml", Format(FileNode("Data.csv", Col("Id")), "FieldDelimiter=\";\""), "Data.csv", "Id;x_a\n1;2\n");
             RunProgram(folder, "Other");
+            string results = Results(folder, "Other");
 
-            Assert.Contains("[Settings] Field delimiter: ;", Results(folder, "Other"));
-            Assert.Contains("Data.csv validated successfully", Results(folder, "Other"));
+            Assert.Contains("[Settings] Field delimiter: ;", results);
+            Assert.Contains("Data.csv validated successfully", results);
             Assert.Empty(Directory.GetFiles(folder, "EFF_*"));
         }
 
