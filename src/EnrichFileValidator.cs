@@ -154,6 +154,9 @@ namespace EnrichFileValidator
         /// </summary>
         private List<string> log = new List<string>();
 
+        /// <summary>Gets the number of file errors written.</summary>
+        public int ErrorCount { get; private set; }
+
         /// <summary>Initializes a new instance of the <see cref="LogWriter"/> class.</summary>
         /// <param name="fileName">The fileName.</param>
         public LogWriter(string fileName)
@@ -167,6 +170,8 @@ namespace EnrichFileValidator
         /// <param name="lineNumber">The line number.</param>
         public void Write(string message, FileDefinition fileDef, int lineNumber)
         {
+            this.ErrorCount++;
+
             // A line number of 0 is shown as "Header"; all other numbers are shown as given.
             this.log.Add(string.Format("[ERROR] File: {0}, Line number: {1}, Error: {2}", fileDef.FileName, lineNumber == 0 ? "Header" : lineNumber.ToString(), message));
         }
@@ -222,7 +227,7 @@ namespace EnrichFileValidator
             char fieldDelimiter = ',';
 
             // open a log file stream
-            LogWriter log = new LogWriter(string.Format("{0}_ValidationResults_{1}.txt", formatFileName, DateTime.Now.ToString("MM-dd-yyyy hmmss")));
+            LogWriter log = new LogWriter(string.Format("{0}_ValidationResults_{1}.txt", formatFileName, DateTime.Now.ToString("MM-dd-yyyy HHmmss")));
             try
             {
                 if (!File.Exists(xmlFileName))
@@ -339,6 +344,7 @@ namespace EnrichFileValidator
                     }
 
                     bool foundDataProblems = false;
+                    int errorCount = log.ErrorCount;
                     using (StreamReader csvFile = new StreamReader(fileDef.FileName))
                     {
                         // The header is line 1, and each row that GetRows returns adds one.
@@ -347,8 +353,9 @@ namespace EnrichFileValidator
                         int lineNumber = 1, primaryKeyColCount = 0;
 
                         // read and parse the header column
-                        var headerLine = csvFile.ReadLine();
-                        headerLine.Trim();
+                        // An empty file has no header line, and is reported as a header without delimiter.
+                        var headerLine = csvFile.ReadLine() ?? string.Empty;
+                        headerLine = headerLine.Trim();
 
                         // validate the header row
                         if (!headerLine.Contains(fieldDelimiter))
@@ -356,6 +363,7 @@ namespace EnrichFileValidator
                             // clean header ( no columns detected )
                             log.Write("Field delimiter missing in header row.  This file is expecting the " + fieldDelimiter + " character to separate individual columns", fileDef, lineNumber);
                             foundDataProblems = true;   // this spares us from watching for more delimeter problem with the following lines (to avoid spewing un-needed errors)
+                            log.Write("{0} validation finished wth errors", fileDef.FileName);
                             continue;
                         }
 
@@ -365,6 +373,7 @@ namespace EnrichFileValidator
                             // expecting header fields to be qualified and they wasn't
                             log.Write(string.Format("All fields (including empty, numeric, yes/no, etc)  require being surrounded by the character: {0}", fieldQualifier), fileDef, lineNumber);
                             foundDataProblems = true;   // this spares us from watching for more delimeter problem with the following lines (to avoid spewing un-needed errors)
+                            log.Write("{0} validation finished wth errors", fileDef.FileName);
                             continue;
                         }
 
@@ -417,6 +426,13 @@ namespace EnrichFileValidator
                             }
 
                             colNumber++;
+                        }
+
+                        // A required column missing from the header has no values to check, so it is an error.
+                        foreach (FileColumnDefinition missingCol in fileDef.Columns.Where(def => def.IsRequired && !colIndexes.ContainsValue(def)))
+                        {
+                            log.Write(string.Format("Required column is missing in file header. Column: {0}", missingCol.Name), fileDef, lineNumber);
+                            foundDataProblems = true;
                         }
 
                         #region process and validate each row
@@ -481,7 +497,8 @@ namespace EnrichFileValidator
                         #endregion process and validate each row
                     }
 
-                    if (!foundDataProblems)
+                    // Any error written for this file, value errors included, means it failed.
+                    if (!foundDataProblems && log.ErrorCount == errorCount)
                     {
                         log.Write("{0} validated successfully", fileDef.FileName);
                     }
@@ -583,8 +600,8 @@ namespace EnrichFileValidator
                                 rowColumns.Add(val.ToString());
                                 val = new System.Text.StringBuilder();
 
-                                // skip delimiter
-                                if (nextChar == ',')
+                                // skip delimiter, unless it ends the line: it is then read again as an empty last field
+                                if (nextChar == ',' && csv.Peek() != '\r' && csv.Peek() != '\n' && csv.Peek() != -1)
                                 {
                                     nextChar = (char)csv.Read();
                                 }
@@ -618,8 +635,8 @@ namespace EnrichFileValidator
                                 rowColumns.Add(val.ToString());
                                 val = new System.Text.StringBuilder();
 
-                                // skip delimiter
-                                if (nextChar == ',')
+                                // skip delimiter, unless it ends the line: it is then read again as an empty last field
+                                if (nextChar == ',' && csv.Peek() != '\r' && csv.Peek() != '\n' && csv.Peek() != -1)
                                 {
                                     nextChar = (char)csv.Read();
                                 }
@@ -679,8 +696,8 @@ namespace EnrichFileValidator
                             rowColumns.Add(val.ToString());
                             val = new System.Text.StringBuilder();
 
-                            // skip delimiter
-                            if (nextChar == delimiter)
+                            // skip delimiter, unless it ends the line: it is then read again as an empty last field
+                            if (nextChar == delimiter && csv.Peek() != '\r' && csv.Peek() != '\n' && csv.Peek() != -1)
                             {
                                 nextChar = (char)csv.Read();
                             }
@@ -711,8 +728,8 @@ namespace EnrichFileValidator
                             rowColumns.Add(val.ToString());
                             val = new System.Text.StringBuilder();
 
-                            // skip delimiter
-                            if (nextChar == delimiter)
+                            // skip delimiter, unless it ends the line: it is then read again as an empty last field
+                            if (nextChar == delimiter && csv.Peek() != '\r' && csv.Peek() != '\n' && csv.Peek() != -1)
                             {
                                 nextChar = (char)csv.Read();
                             }

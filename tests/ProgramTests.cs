@@ -159,21 +159,28 @@ namespace EnrichFileValidator.Tests
         {
             string columns = Col("Id", "numeric") + Col("Code", dataLength: 2);
             string results = Validate(
-                Format(FileNode("NoDelimiter.csv", columns) + FileNode("Unknown.csv", columns) + FileNode("Trailing.csv", columns) + FileNode("Mixed.csv", columns)),
+                Format(FileNode("Empty.csv", columns) + FileNode("NoDelimiter.csv", columns) + FileNode("Unknown.csv", columns) + FileNode("Trailing.csv", columns) + FileNode("Mixed.csv", columns)),
+                "Empty.csv", string.Empty,
                 "NoDelimiter.csv", "Id\n1\n",
                 "Unknown.csv", "Id,Code,Extra\n1,ab,c\n",
                 "Trailing.csv", "Id,Code,\n1,ab,\n",
                 "Mixed.csv", "ID,x_note,code\n1,anything,abc\n");
 
+            Assert.Contains("File: Empty.csv, Line number: 1, Error: Field delimiter missing in header row.", results);
             Assert.Contains("File: NoDelimiter.csv, Line number: 1, Error: Field delimiter missing in header row.  This file is expecting the , character", results);
             Assert.Contains("File: Unknown.csv, Line number: 1, Error: Unknown column is found in file header: Extra", results);
             Assert.Contains("Unknown.csv validation finished wth errors", results);
             Assert.Contains("File: Trailing.csv, Line number: 1, Error: Empty column in file header.  There may be an extra \",\" at the end of the header row.", results);
             Assert.Contains("File: Mixed.csv, Line number: 2, Error: Length of field content is greater than max length allowed. Column: Code, Max-Length: 2, Content-Length: 3, Content: abc", results);
-            Assert.Equal(4, ErrorCount(results));
+            Assert.Equal(5, ErrorCount(results));
 
-            results = Validate(Format(FileNode("Data.csv", columns), "FieldQualifierRequired=\"true\" FieldQualifier=\"'\""), "Data.csv", "Id,'Code'\n1,ab\n");
+            results = Validate(
+                Format(FileNode("Data.csv", columns) + FileNode("NoCode.csv", Col("Id") + Col("Code", required: true)), "FieldQualifierRequired=\"true\" FieldQualifier=\"'\""),
+                "Data.csv", "Id,'Code'\n1,ab\n",
+                "NoCode.csv", "'Id','x_a'\n'1','2'\n");
             Assert.Contains("File: Data.csv, Line number: 1, Error: All fields (including empty, numeric, yes/no, etc)  require being surrounded by the character: '", results);
+            Assert.Contains("File: NoCode.csv, Line number: 1, Error: Required column is missing in file header. Column: Code", results);
+            Assert.Contains("NoCode.csv validation finished wth errors", results);
         }
 
         [Fact]
@@ -189,6 +196,7 @@ namespace EnrichFileValidator.Tests
             Assert.Contains("Line number: 3, Error: Field content is not in proper YesNo/Bit/Boolean format (1 or 0). Column: Active, Content: 2", results);
             Assert.Contains("Line number: 4, Error: Length of field content is greater than max length allowed. Column: Name, Max-Length: 3, Content-Length: 7, Content: Annabel", results);
             Assert.Equal(5, ErrorCount(results));
+            Assert.Contains("Data.csv validation finished wth errors", results);
         }
 
         [Fact]
@@ -216,13 +224,15 @@ namespace EnrichFileValidator.Tests
         }
 
         [Fact]
-        public void LastValueWithoutFinalLineBreakIsChecked()
+        public void LastValueIsCheckedWhenEmptyOrWithoutFinalLineBreak()
         {
-            string results = Validate(Format(FileNode("Data.csv", Col("Id") + Col("Active", "bit", required: true))), "Data.csv", "Id,Active\n1,1\n2,7");
-            Assert.Contains("Line number: 3, Error: Field content is not in proper YesNo/Bit/Boolean format (1 or 0). Column: Active, Content: 7", results);
+            string results = Validate(Format(FileNode("Data.csv", Col("Id") + Col("Active", "bit", required: true))), "Data.csv", "Id,Active\n1,1\n3,\n2,7");
+            Assert.Contains("Line number: 3, Error: Required column is empty. Column: Active", results);
+            Assert.Contains("Line number: 4, Error: Field content is not in proper YesNo/Bit/Boolean format (1 or 0). Column: Active, Content: 7", results);
 
-            results = Validate(Format(FileNode("Data.txt", Col("No", "numeric") + Col("Note", dataLength: 4)), "FieldDelimiter=\"|\" FieldQualifier=\"'\""), "Data.txt", "'No'|'Note'\n'1'|abcde");
-            Assert.Contains("Line number: 2, Error: Length of field content is greater than max length allowed. Column: Note, Max-Length: 4, Content-Length: 5, Content: abcde", results);
+            results = Validate(Format(FileNode("Data.txt", Col("No", "numeric") + Col("Note", dataLength: 4, required: true)), "FieldDelimiter=\"|\" FieldQualifier=\"'\""), "Data.txt", "'No'|'Note'\n'2'|\n'1'|abcde");
+            Assert.Contains("Line number: 2, Error: Required column is empty. Column: Note", results);
+            Assert.Contains("Line number: 3, Error: Length of field content is greater than max length allowed. Column: Note, Max-Length: 4, Content-Length: 5, Content: abcde", results);
         }
     }
 }
