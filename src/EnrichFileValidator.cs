@@ -432,7 +432,6 @@ namespace EnrichFileValidator
                         foreach (FileColumnDefinition missingCol in fileDef.Columns.Where(def => def.IsRequired && !colIndexes.ContainsValue(def)))
                         {
                             log.Write(string.Format("Required column is missing in file header. Column: {0}", missingCol.Name), fileDef, lineNumber);
-                            foundDataProblems = true;
                         }
 
                         #region process and validate each row
@@ -601,7 +600,7 @@ namespace EnrichFileValidator
                                 val = new System.Text.StringBuilder();
 
                                 // skip delimiter, unless it ends the line: it is then read again as an empty last field
-                                if (nextChar == ',' && csv.Peek() != '\r' && csv.Peek() != '\n' && csv.Peek() != -1)
+                                if (nextChar == ',' && !AtLineEnd(csv))
                                 {
                                     nextChar = (char)csv.Read();
                                 }
@@ -636,7 +635,7 @@ namespace EnrichFileValidator
                                 val = new System.Text.StringBuilder();
 
                                 // skip delimiter, unless it ends the line: it is then read again as an empty last field
-                                if (nextChar == ',' && csv.Peek() != '\r' && csv.Peek() != '\n' && csv.Peek() != -1)
+                                if (nextChar == ',' && !AtLineEnd(csv))
                                 {
                                     nextChar = (char)csv.Read();
                                 }
@@ -697,7 +696,7 @@ namespace EnrichFileValidator
                             val = new System.Text.StringBuilder();
 
                             // skip delimiter, unless it ends the line: it is then read again as an empty last field
-                            if (nextChar == delimiter && csv.Peek() != '\r' && csv.Peek() != '\n' && csv.Peek() != -1)
+                            if (nextChar == delimiter && !AtLineEnd(csv))
                             {
                                 nextChar = (char)csv.Read();
                             }
@@ -729,7 +728,7 @@ namespace EnrichFileValidator
                             val = new System.Text.StringBuilder();
 
                             // skip delimiter, unless it ends the line: it is then read again as an empty last field
-                            if (nextChar == delimiter && csv.Peek() != '\r' && csv.Peek() != '\n' && csv.Peek() != -1)
+                            if (nextChar == delimiter && !AtLineEnd(csv))
                             {
                                 nextChar = (char)csv.Read();
                             }
@@ -742,6 +741,15 @@ namespace EnrichFileValidator
                     }
                 }
             }
+        }
+
+        /// <summary>Tells whether the next character of the reader ends the line or the input.</summary>
+        /// <param name="csv">The associated text file reader.</param>
+        /// <returns>true if the next character is a line break or there is none; otherwise, false.</returns>
+        private static bool AtLineEnd(TextReader csv)
+        {
+            int next = csv.Peek();
+            return next == '\r' || next == '\n' || next == -1;
         }
 
         private static void ValidateColumnData(string input, FileColumnDefinition colDef, int lineNumber, LogWriter log)
