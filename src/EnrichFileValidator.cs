@@ -54,9 +54,9 @@ namespace EnrichFileValidator
             {
                 var sb = new System.Text.StringBuilder();
                 // Every value is cast to string, so only string values can be listed here.
-                foreach (string col in ColumnValues.Values)
+                foreach (string value in ColumnValues.Values)
                 {
-                    sb.Append(col + ",");
+                    sb.Append(value + ",");
                 }
 
                 return sb.ToString().TrimEnd(new char[] { ',' });
@@ -387,8 +387,8 @@ namespace EnrichFileValidator
 
                             // Header names match definitions ignoring case, and the first matching
                             // definition is used.
-                            FileColumnDefinition colDefi = fileDef.Columns.FirstOrDefault(def => def.Name.Equals(col, StringComparison.OrdinalIgnoreCase));
-                            if (colDefi == null)
+                            FileColumnDefinition colDef = fileDef.Columns.FirstOrDefault(def => def.Name.Equals(col, StringComparison.OrdinalIgnoreCase));
+                            if (colDef == null)
                             {
                                 // Unknown columns whose names start with "x_" are skipped without
                                 // logging and without marking the file as failed.
@@ -412,7 +412,7 @@ namespace EnrichFileValidator
                             else
                             {
                                 // found a matching column definition
-                                if (colDefi.IsPrimaryKey)
+                                if (colDef.IsPrimaryKey)
                                 {
                                     // Counts the key columns actually present in the header. Key
                                     // columns defined in the format but missing from the file are
@@ -422,7 +422,7 @@ namespace EnrichFileValidator
 
                                 // Only header positions that match a definition are mapped, so
                                 // values under unknown or x_ columns are never validated.
-                                colIndexes.Add(colNumber, colDefi);
+                                colIndexes.Add(colNumber, colDef);
                             }
 
                             colNumber++;
