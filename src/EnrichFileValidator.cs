@@ -127,7 +127,7 @@ namespace EnrichFileValidator
         /// <summary>Gets or sets the column index.</summary>
         public int ColumnIndex { get; set; }
 
-        /// <summary>Gets or sets a value indicating whether this column is a FileRowKey.A FileRowKey or composite FileRowKey is unique and has no null values.</summary>
+        /// <summary>Gets or sets a value indicating whether this column is a primary key. A primary key or composite primary key is unique and has no null values.</summary>
         public bool IsPrimaryKey { get; set; }
     }
 
